@@ -53,6 +53,13 @@ namespace Security.Tests
 
             Assert.Null(bb.encode(new byte[3]));
             Assert.Null(bb.decode(new byte[1]));
+
+            // A block not below n cannot come back, so it is refused
+            Assert.Throws<ArgumentOutOfRangeException>(() => bb.encode(BitConverter.GetBytes(4292870399UL)));
+
+            // A modulus above 2^32 squares numbers above 2^32 without overflow
+            key.generateVars(2147483647, 2147483629, 65537);
+            Assert.Equal(5000000000UL, BitConverter.ToUInt64(bb.decode(bb.encode(BitConverter.GetBytes(5000000000UL))), 0));
         }
 
         [Fact]
@@ -63,6 +70,7 @@ namespace Security.Tests
             {
                 Assert.Equal(b, bb.oldDecode(bb.oldEncode(b)));
             }
+            Assert.Throws<ArgumentOutOfRangeException>(() => bb.oldEncode(bb.n));
         }
 
         private static byte[] Widen(byte[] block)

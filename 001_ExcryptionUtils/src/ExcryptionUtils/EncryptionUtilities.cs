@@ -1,4 +1,5 @@
 using System;
+using System.Numerics;
 using System.Text;
 
 namespace EncryptionUtils
@@ -20,10 +21,10 @@ namespace EncryptionUtils
             {
                 if ((baseNum & 1) > 0)
                 {
-                    ans = (ans * result) % modNum;
+                    ans = (ulong)((BigInteger)ans * result % modNum);
                 }
                 baseNum >>= 1;
-                result = (result * result) % modNum;
+                result = (ulong)((BigInteger)result * result % modNum);
             }
             return ans;
         }
@@ -116,6 +117,10 @@ namespace EncryptionUtils
         }
         public Int64 oldEncode(Int64 b)
         {
+            if ((ulong)b >= (ulong)n)
+            {
+                throw new ArgumentOutOfRangeException("b", "Only values from 0 to n - 1 can be decoded again");
+            }
             return (Int64)modpow((ulong)b, e, n);
         }
         public Int64 oldDecode(Int64 b)
@@ -140,6 +145,10 @@ namespace EncryptionUtils
             else
             {
                 return null;
+            }
+            if (input >= (ulong)n)
+            {
+                throw new ArgumentOutOfRangeException("b", "Only blocks whose value is below n can be decoded again");
             }
             return BitConverter.GetBytes(modpow(input, e, n));
         }
