@@ -13,20 +13,20 @@ namespace EncryptionUtils
     {
         private UInt64 modpow(ulong b, Int64 e, Int64 m)
         {
-            ulong result = b;
-            ulong baseNum = (ulong)e;
-            ulong modNum = (ulong)m;
-            ulong ans = 1;
-            while (baseNum > 0)
+            ulong power = b;
+            ulong exponent = (ulong)e;
+            ulong modulus = (ulong)m;
+            ulong result = 1;
+            while (exponent > 0)
             {
-                if ((baseNum & 1) > 0)
+                if ((exponent & 1) > 0)
                 {
-                    ans = (ulong)((BigInteger)ans * result % modNum);
+                    result = (ulong)((BigInteger)result * power % modulus);
                 }
-                baseNum >>= 1;
-                result = (ulong)((BigInteger)result * result % modNum);
+                exponent >>= 1;
+                power = (ulong)((BigInteger)power * power % modulus);
             }
-            return ans;
+            return result;
         }
         public Int64 p1 = 29, p2 = 41, n = 1189, e = 3, b = 280, d = 187, gcd = 0, lcm = 0;
         public string debug = "";
