@@ -215,7 +215,7 @@ namespace VelsaVan
 
             StreamReader tr = null;
             BinaryReader br = null;
-            long tmpUInt = -1;
+            long value = -1;
 
             bool convert = false;
 
@@ -224,8 +224,8 @@ namespace VelsaVan
                 tr = new StreamReader(datFile);
                 br = new BinaryReader(tr.BaseStream);
 
-                tmpUInt = br.ReadInt64();
-                if (tmpUInt == 0)
+                value = br.ReadInt64();
+                if (value == 0)
                 {
                     convert = true;
                 }
@@ -259,7 +259,7 @@ namespace VelsaVan
 
             StreamReader tr = null;
             BinaryReader br = null;
-            long tmpUInt = -1;
+            long value = -1;
             pos = -1;
             long StreamLength = -1;
 
@@ -285,9 +285,9 @@ namespace VelsaVan
 
                 while (pos < StreamLength)
                 {
-                    tmpUInt = br.ReadInt64();
+                    value = br.ReadInt64();
                     pos += 8;
-                    bw.Write(Convert.ToUInt32(tmpUInt));
+                    bw.Write(Convert.ToUInt32(value));
                     if (owner != null && delSetProgBar != null)
                     {
                         owner.Invoke(delSetProgBar, pos);
@@ -371,7 +371,7 @@ namespace VelsaVan
             BinaryReader br = null;
             byte[] buffer = null;
             MemoryStream ms = null;
-            int tmpInt = -1;
+            int obj = -1;
 
             pos = 0;
 
@@ -412,10 +412,10 @@ namespace VelsaVan
 
                 while (pos < StreamLength)
                 {
-                    tmpInt = br.ReadInt32();
+                    obj = br.ReadInt32();
                     pos += 4;
 
-                    pos = nProcessDatObj(tmpInt, pos, br);
+                    pos = nProcessDatObj(obj, pos, br);
                     if (owner != null && delSetProgBar != null)
                     {
                         owner.Invoke(delSetProgBar, pos);
