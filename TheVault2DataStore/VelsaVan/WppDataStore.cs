@@ -51,12 +51,12 @@ namespace VelsaVan
                     break;
                 case 1:
                     this.len = (int)br.ReadUInt32(); pos += 4;
-                    this.profile.totalUses = (int)BitConverter.ToInt32(this.bb.decode(BitConverter.GetBytes(br.ReadUInt32())), 0);
+                    this.profile.totalUses = BitConverter.ToInt32(this.bb.decode(BitConverter.GetBytes(br.ReadUInt32())), 0);
                     pos += 4;
                     break;
                 case 2:
                     this.len = (int)br.ReadUInt32(); pos += 4;
-                    this.profile.checkSum = (int)BitConverter.ToInt32(this.bb.decode(BitConverter.GetBytes(br.ReadUInt32())), 0);
+                    this.profile.checkSum = BitConverter.ToInt32(this.bb.decode(BitConverter.GetBytes(br.ReadUInt32())), 0);
                     pos += 4;
                     break;
                 case 3:
@@ -85,17 +85,17 @@ namespace VelsaVan
                     break;
                 case 6:
                     br.ReadUInt32(); pos += 4;
-                    this.profile.sanityCheck = (int)BitConverter.ToInt32(this.bb.decode(BitConverter.GetBytes(br.ReadUInt32())), 0);
+                    this.profile.sanityCheck = BitConverter.ToInt32(this.bb.decode(BitConverter.GetBytes(br.ReadUInt32())), 0);
                     pos += 4;
                     break;
                 case 7:
                     br.ReadUInt32(); pos += 4;
-                    this.profile.datVersion = (int)BitConverter.ToInt32(this.bb.decode(BitConverter.GetBytes(br.ReadUInt32())), 0);
+                    this.profile.datVersion = BitConverter.ToInt32(this.bb.decode(BitConverter.GetBytes(br.ReadUInt32())), 0);
                     pos += 4;
                     break;
                 case 8:
                     br.ReadUInt32(); pos += 4;
-                    this.profile.fileCheck = (int)BitConverter.ToInt32(this.bb.decode(BitConverter.GetBytes(br.ReadUInt32())), 0);
+                    this.profile.fileCheck = BitConverter.ToInt32(this.bb.decode(BitConverter.GetBytes(br.ReadUInt32())), 0);
                     pos += 4;
                     break;
                 case 17:
@@ -116,17 +116,17 @@ namespace VelsaVan
         //-------------------------------------------------------------
         public bool ConversionNeeded()
         {
-            if ((this.datFile == "")) { return (false); }
+            if (this.datFile == "") { return (false); }
             StreamReader sr = null;
             BinaryReader br = null;
-            long nlen = -1;
+            long value = -1;
             bool ret = false;
             try
             {
                 sr = new StreamReader(this.datFile);
                 br = new BinaryReader(sr.BaseStream);
-                nlen = br.ReadInt64();
-                if (nlen == 0)
+                value = br.ReadInt64();
+                if (value == 0)
                 { ret = true; }
                 else
                 { ret = false; }
@@ -150,8 +150,8 @@ namespace VelsaVan
         }
         public bool ConvertDatFile(string path, bool replaceOld)
         {
-            if ((this.datFile == "")) { return (false); }
-            if ((File.Exists(path)))
+            if (this.datFile == "") { return (false); }
+            if (File.Exists(path))
             { 
                 try
                 {
@@ -165,7 +165,7 @@ namespace VelsaVan
             this.state = WppDataStoreState.Convert;
             StreamReader sr = null;
             BinaryReader br = null;
-            long nlen = -1;
+            long value = -1;
             this.pos = -1;
             long flen = -1;
             FileInfo fi = null;
@@ -180,17 +180,17 @@ namespace VelsaVan
                 flen = fi.Length;
                 sw = new StreamWriter(path, false);
                 bw = new BinaryWriter(sw.BaseStream);
-                if (((this.owner != null) && (this.delPrepProgBar != null)))
+                if (this.owner != null && this.delPrepProgBar != null)
                 { this.owner.Invoke(this.delPrepProgBar, flen); }
-                while ((this.pos < flen))
+                while (this.pos < flen)
                 {
-                    nlen = br.ReadInt64();
+                    value = br.ReadInt64();
                     this.pos += 8;
-                    bw.Write(Convert.ToUInt32(nlen));
-                    if (((this.owner != null) && (this.delSetProgBar != null)))
+                    bw.Write(Convert.ToUInt32(value));
+                    if (this.owner != null && this.delSetProgBar != null)
                     { this.owner.Invoke(this.delSetProgBar, this.pos); }
                 }
-                if (((this.owner != null) && (this.delHideProgBar != null)))
+                if (this.owner != null && this.delHideProgBar != null)
                 { this.owner.Invoke(this.delHideProgBar); }
                 try { br.Close(); }
                 catch { }
@@ -200,7 +200,7 @@ namespace VelsaVan
                 catch { }
                 try { sw.Close(); }
                 catch { }
-                if ((replaceOld))
+                if (replaceOld)
                 {
                     try { File.Delete(this.datFile); }
                     catch (Exception ex)
@@ -238,7 +238,7 @@ namespace VelsaVan
         //-------------------------------------------------------------
         public void nLoadDataStore()
         {
-            if ((this.datFile == "")) { return; }
+            if (this.datFile == "") { return; }
             this.state = WppDataStoreState.Read;
             StreamReader sr = null;
             BinaryReader br = null;
@@ -260,17 +260,17 @@ namespace VelsaVan
                 ms = new MemoryStream(rBuffer, 0, rBuffer.Length);
                 br = new BinaryReader(ms);
                 mlen = rBuffer.Length;
-                if (((this.owner != null) && (this.delPrepProgBar != null)))
+                if (this.owner != null && this.delPrepProgBar != null)
                 { this.owner.Invoke(this.delPrepProgBar, mlen); }
-                while ((this.pos < mlen))
+                while (this.pos < mlen)
                 {
                     element = br.ReadInt32();
                     this.pos += 4;
                     this.pos = this.nProcessDatObj(element, this.pos, br);
-                    if (((this.owner != null) && (this.delSetProgBar != null)))
+                    if (this.owner != null && this.delSetProgBar != null)
                     { this.owner.Invoke(this.delSetProgBar, this.pos); }
                 }
-                if (((this.owner != null) && (this.delHideProgBar != null)))
+                if (this.owner != null && this.delHideProgBar != null)
                 { this.owner.Invoke(this.delHideProgBar); }
                 try { br.Close(); }
                 catch { }
@@ -293,7 +293,7 @@ namespace VelsaVan
         //-------------------------------------------------------------
         public void nSetDataStore()
         {
-            if ((this.datFile == "")) { return; }
+            if (this.datFile == "") { return; }
             this.state = WppDataStoreState.Write;
             StreamWriter sw = null;
             BinaryWriter bw = null;
@@ -304,7 +304,7 @@ namespace VelsaVan
                 gi = new GetInfo();
                 sw = new StreamWriter(this.datFile + ".tmp", false);
                 bw = new BinaryWriter(sw.BaseStream);
-                if (((this.owner != null) && (this.delPrepProgBarStep != null)))
+                if (this.owner != null && this.delPrepProgBarStep != null)
                 { this.owner.Invoke(this.delPrepProgBarStep, 90, 10); }
                 bw.Write((uint)0);
                 bw.Write((uint)this.profile.data.Length);
@@ -313,15 +313,15 @@ namespace VelsaVan
                 {
                     bw.Write(BitConverter.ToUInt32(this.bb.encode(BitConverter.GetBytes(this.profile.data[this.i])), 0));
                 }
-                if (((this.owner != null) && (this.delIncProgBar != null)))
+                if (this.owner != null && this.delIncProgBar != null)
                 { this.owner.Invoke(this.delIncProgBar); }
                 bw.Write((uint)1); bw.Write((uint)1);
                 bw.Write(BitConverter.ToUInt32(this.bb.encode(BitConverter.GetBytes(this.profile.totalUses)), 0));
-                if (((this.owner != null) && (this.delIncProgBar != null)))
+                if (this.owner != null && this.delIncProgBar != null)
                 { this.owner.Invoke(this.delIncProgBar); }
                 bw.Write((uint)2); bw.Write((uint)1);
                 bw.Write(BitConverter.ToUInt32(this.bb.encode(BitConverter.GetBytes(this.profile.checkSum)), 0));
-                if (((this.owner != null) && (this.delIncProgBar != null)))
+                if (this.owner != null && this.delIncProgBar != null)
                 { this.owner.Invoke(this.delIncProgBar); }
                 bw.Write((uint)3);
                 temp = gi.GetVolumeSerial("c").ToCharArray();
@@ -330,7 +330,7 @@ namespace VelsaVan
                 {
                     bw.Write(BitConverter.ToUInt32(this.bb.encode(BitConverter.GetBytes(temp[this.i])), 0));
                 }
-                if (((this.owner != null) && (this.delIncProgBar != null)))
+                if (this.owner != null && this.delIncProgBar != null)
                 { this.owner.Invoke(this.delIncProgBar); }
                 temp = gi.GetCPUId().ToCharArray();
                 bw.Write((uint)4); bw.Write((uint)temp.Length);
@@ -338,7 +338,7 @@ namespace VelsaVan
                 {
                     bw.Write(BitConverter.ToUInt32(this.bb.encode(BitConverter.GetBytes(temp[this.i])), 0));
                 }
-                if (((this.owner != null) && (this.delIncProgBar != null)))
+                if (this.owner != null && this.delIncProgBar != null)
                 { this.owner.Invoke(this.delIncProgBar); }
                 temp = gi.GetMACAddress().ToCharArray();
                 bw.Write((uint)5); bw.Write((uint)temp.Length);
@@ -347,15 +347,15 @@ namespace VelsaVan
                 {
                     bw.Write(BitConverter.ToUInt32(this.bb.encode(BitConverter.GetBytes(temp[this.i])), 0));
                 }
-                if (((this.owner != null) && (this.delIncProgBar != null)))
+                if (this.owner != null && this.delIncProgBar != null)
                 { this.owner.Invoke(this.delIncProgBar); }
                 bw.Write((uint)6); bw.Write((uint)1);
                 bw.Write(BitConverter.ToUInt32(this.bb.encode(BitConverter.GetBytes(this.sanityCheck)), 0));
-                if (((this.owner != null) && (this.delIncProgBar != null)))
+                if (this.owner != null && this.delIncProgBar != null)
                 { this.owner.Invoke(this.delIncProgBar); }
                 bw.Write((uint)7); bw.Write((uint)1);
                 bw.Write(BitConverter.ToUInt32(this.bb.encode(BitConverter.GetBytes(this.datVersion)), 0));
-                if (((this.owner != null) && (this.delIncProgBar != null)))
+                if (this.owner != null && this.delIncProgBar != null)
                 { this.owner.Invoke(this.delIncProgBar); }
                 bw.Write((uint)17); bw.Write((uint)System.Environment.UserName.Length);
                 temp = System.Environment.UserName.ToCharArray();
@@ -363,15 +363,15 @@ namespace VelsaVan
                 {
                     bw.Write(BitConverter.ToUInt32(this.bb.encode(BitConverter.GetBytes(temp[this.i])), 0));
                 }
-                if (((this.owner != null) && (this.delIncProgBar != null)))
+                if (this.owner != null && this.delIncProgBar != null)
                 { this.owner.Invoke(this.delIncProgBar); }
-                if (((this.owner != null) && (this.delHideProgBar != null)))
+                if (this.owner != null && this.delHideProgBar != null)
                 { this.owner.Invoke(this.delHideProgBar); }
                 try { bw.Flush(); bw.Close(); }
                 catch { }
                 try { sw.Flush(); sw.Close(); }
                 catch { }
-                if ((File.Exists(this.datFile)))
+                if (File.Exists(this.datFile))
                 {
                     File.Delete(this.datFile);
                 }
